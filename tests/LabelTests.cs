@@ -1,0 +1,30 @@
+using RDWePlus4.Common.DICOM.BIRADS;
+using RDWePlus4.Common.DICOM.ImageLabels;
+using Xunit;
+
+namespace Tests
+{
+    public class LabelTests
+    {
+        [Fact]
+        public void LabelRulesKeepOneBIRADSAndWriteTheTextBack()
+        {
+            var labels = new DicomLabelCollection(@"STRING:follow up\BIRADS:2");
+            Assert.True(labels.Contains(new DicomLabelItem(LabelType.STRING, "follow up")));
+            Assert.False(labels.Contains(new DicomLabelItem(LabelType.BIRADS, "follow up")));
+            Assert.True(labels.ExistBIRADS());
+            Assert.Equal(2, labels.GetBIRADS().Category);
+
+            labels.Add(new DicomLabelItem(LabelType.STRING, "recall"));
+            labels.AddBIRADS(new BIRADSItem {Category = 4});
+            Assert.Equal(@"STRING:follow up\STRING:recall\BIRADS:4", labels.ToString());
+
+            labels.RemoveType(LabelType.STRING);
+            Assert.Equal("BIRADS:4", labels.ToString());
+            labels.RemoveType(LabelType.BIRADS);
+            Assert.False(labels.ExistBIRADS());
+            Assert.Equal(-1, labels.GetBIRADS().Category);
+            Assert.Equal("", new DicomLabelCollection(null).ToString());
+        }
+    }
+}
