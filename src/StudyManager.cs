@@ -80,10 +80,8 @@ namespace BELROREL.DICOMSDK.Archives
                         DicomLabelCollection dicomLabelCollection = new DicomLabelCollection(dicomLabelString);
                         dicomLabelCollection.RemoveType(LabelType.STRING);
 
-                        // This branch only rewrites the holder in memory; unlike the add branch it
-                        // never calls UpdatePatient or UpdateStudy, so the cleared labels are not
-                        // sent to the archive.
                         DicomDataSetHolderHelper.SetLabel(dataSetHolder, dicomLabelCollection.ToString());
+                        SetLabel(dataSetHolder);
                     }
                     else
                     {

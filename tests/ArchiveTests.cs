@@ -192,8 +192,12 @@ namespace Tests
         [Fact]
         public void AddsAndClearsAStudysTextLabels()
         {
+            StudyManager.SetStudyBIRADSLabel(MgStudy, new BIRADSItem {Category = 2});
             StudyManager.SetStudyLabel(MgStudy, new DicomLabelItem(LabelType.STRING, "follow up"));
             Assert.Contains("STRING:follow up", StudyLabel(MgStudy));
+
+            StudyManager.SetStudyLabel(MgStudy, null);
+            Assert.Equal("BIRADS:2", StudyLabel(MgStudy));
         }
 
         [Fact]
