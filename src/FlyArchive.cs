@@ -18,6 +18,7 @@ namespace BELROREL.DICOMSDK.Archives
         public static string FileNamesSeparator = "|";
         #region Instance
         private static FlyArchive _flyArchive;
+        private static readonly object InstanceLock = new object();
         private FlyArchive()
         {
             // Query.Prepare runs once, when the first instance is built; the finalizer pairs it
@@ -28,7 +29,7 @@ namespace BELROREL.DICOMSDK.Archives
         {
             get
             {
-                return _flyArchive ?? (_flyArchive = new FlyArchive());
+                lock (InstanceLock) return _flyArchive ?? (_flyArchive = new FlyArchive());
             }
         }
 
@@ -177,8 +178,9 @@ namespace BELROREL.DICOMSDK.Archives
                         GetFileNameBySeries(uid, arFilenames);
                         break;
                     case QueryLevels.Image:
-                        // A null result is still added, as in LocalArchive.
-                        arFilenames.Add(GetFileName(uid));
+                        // An image with no file adds nothing, as in LocalArchive.
+                        var fileName = GetFileName(uid);
+                        if (fileName != null) arFilenames.Add(fileName);
                         break;
                 }
                 foreach (var arFilename in arFilenames)

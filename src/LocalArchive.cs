@@ -31,6 +31,7 @@ namespace BELROREL.DICOMSDK.Archives
         #region Instance
 
         private static LocalArchive _localArchive;
+        private static readonly object InstanceLock = new object();
 
         /// <summary>
         /// Config must be loaded before the find client is built, because the client takes its TCP
@@ -43,10 +44,13 @@ namespace BELROREL.DICOMSDK.Archives
         }
 
         /// <summary>
-        /// Lazy and without locking, so two threads calling this first at the same moment can each
-        /// build an instance and each open a find client.
+        /// Lazy, and locked so that threads calling this first at the same moment share one instance
+        /// and one find client.
         /// </summary>
-        public static LocalArchive Instance => _localArchive ?? (_localArchive = new LocalArchive());
+        public static LocalArchive Instance
+        {
+            get { lock (InstanceLock) return _localArchive ?? (_localArchive = new LocalArchive()); }
+        }
 
         #endregion
 
@@ -161,9 +165,9 @@ namespace BELROREL.DICOMSDK.Archives
                         GetFileNameBySeries(uid, out arFilenames);
                         break;
                     case QueryLevels.Image:
-                        // Adds the result even when it is null, so image-level results can contain
-                        // null entries.
-                        arFilenames.Add(GetFileName(uid));
+                        // An image with no cached file adds nothing, as at the other levels.
+                        var fileName = GetFileName(uid);
+                        if (fileName != null) arFilenames.Add(fileName);
                         break;
                 }
                 // Results keep the order of the UIDs given, and duplicate UIDs give duplicate

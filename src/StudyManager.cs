@@ -152,11 +152,10 @@ namespace BELROREL.DICOMSDK.Archives
                         // level here; SetBIRADSLabel then sends it through UpdatePatient instead
                         // of UpdateStudy.
                         DicomDataSetHolderHelper.SetQueryLevels(dataSetHolder, QueryLevels.PATIENT);
-                        // The category written back is the one already in this holder's labels,
-                        // not the biradsItem argument, so the argument is never used in this
-                        // method. The break stops after the first study that already carries a
-                        // category; if none does, nothing is written.
-                        SetBIRADSLabel(dataSetHolder, dicomLabelCollection.GetBIRADS());
+                        // The new category replaces the one in this holder's labels. The break
+                        // stops after the first study that already carries a category; if none
+                        // does, nothing is written.
+                        SetBIRADSLabel(dataSetHolder, biradsItem);
                         break;
                     }
                 }

@@ -206,6 +206,13 @@ namespace Tests
             StudyManager.SetStudyBIRADSLabel(MgStudy, new BIRADSItem {Category = 4});
             Assert.Contains("BIRADS:4", StudyLabel(MgStudy));
             Assert.Contains("BIRADS:4", DicomDataSetHolderHelper.GetLabel(Find(QueryLevels.Patient, PatientTag, "P1")));
+
+            // The patient takes the category just set, not one that an earlier study of theirs holds.
+            LocalArchive.AddFileToArchive(DicomFiles.Write("P8", "1.2.8.1", "1.2.8.1.1", "1.2.8.1.1.1", "MG"));
+            LocalArchive.AddFileToArchive(DicomFiles.Write("P8", "1.2.8.2", "1.2.8.2.1", "1.2.8.2.1.1", "MG"));
+            StudyManager.SetStudyBIRADSLabel("1.2.8.1", new BIRADSItem {Category = 2});
+            StudyManager.SetStudyBIRADSLabel("1.2.8.2", new BIRADSItem {Category = 5});
+            Assert.Equal("BIRADS:5", DicomDataSetHolderHelper.GetLabel(Find(QueryLevels.Patient, PatientTag, "P8")));
         }
 
         [Fact]
