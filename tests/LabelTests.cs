@@ -13,7 +13,6 @@ namespace Tests
             Assert.True(labels.Contains(new DicomLabelItem(LabelType.STRING, "follow up")));
             Assert.False(labels.Contains(new DicomLabelItem(LabelType.BIRADS, "follow up")));
             Assert.True(labels.ExistBIRADS());
-            Assert.Equal(2, labels.GetBIRADS().Category);
 
             labels.Add(new DicomLabelItem(LabelType.STRING, "recall"));
             labels.AddBIRADS(new BIRADSItem {Category = 4});
@@ -23,7 +22,6 @@ namespace Tests
             Assert.Equal("BIRADS:4", labels.ToString());
             labels.RemoveType(LabelType.BIRADS);
             Assert.False(labels.ExistBIRADS());
-            Assert.Equal(-1, labels.GetBIRADS().Category);
             Assert.Equal("", new DicomLabelCollection(null).ToString());
         }
     }

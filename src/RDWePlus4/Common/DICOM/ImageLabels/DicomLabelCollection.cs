@@ -45,12 +45,6 @@ namespace RDWePlus4.Common.DICOM.ImageLabels
             return items.Exists(item => item.Type == LabelType.BIRADS);
         }
 
-        public BIRADSItem GetBIRADS()
-        {
-            var item = items.Find(held => held.Type == LabelType.BIRADS);
-            return new BIRADSItem {Category = item == null ? -1 : int.Parse(item.Text)};
-        }
-
         /// <summary>
         /// Replaces the BIRADS item held, if any.
         /// </summary>
