@@ -115,9 +115,8 @@ namespace BELROREL.DICOMSDK.Archives
         /// <returns>是返回true</returns>
         public bool IsExistImage(string sopInstanceUID)
         {
-            var filename = GetFileName(sopInstanceUID);
             // A missing image gives null or empty, so either counts as absent.
-            return !string.IsNullOrEmpty(filename);
+            return !string.IsNullOrEmpty(GetFileName(sopInstanceUID));
         }
 
         /// <summary>
@@ -127,9 +126,7 @@ namespace BELROREL.DICOMSDK.Archives
         /// <returns>是返回true</returns>
         public bool IsExistPatient(string patientID)
         {
-            var arFileName = new List<string>();
-            var result = GetFileNameByPatient(patientID, arFileName);
-            return result > 0;
+            return GetFileNameByPatient(patientID, new List<string>()) > 0;
         }
 
         /// <summary>
@@ -139,9 +136,7 @@ namespace BELROREL.DICOMSDK.Archives
         /// <returns>是返回true</returns>
         public bool IsExistSeries(string seriesInstanceUID)
         {
-            var arFileName = new List<string>();
-            var result = GetFileNameBySeries(seriesInstanceUID, arFileName);
-            return result > 0;
+            return GetFileNameBySeries(seriesInstanceUID, new List<string>()) > 0;
         }
 
         /// <summary>
@@ -151,9 +146,7 @@ namespace BELROREL.DICOMSDK.Archives
         /// <returns>是返回true</returns>
         public bool IsExistStudy(string studyInstanceUID)
         {
-            var arFileName = new List<string>();
-            var result = GetFileNameByStudy(studyInstanceUID, arFileName);
-            return result > 0;
+            return GetFileNameByStudy(studyInstanceUID, new List<string>()) > 0;
         }
 
         #endregion

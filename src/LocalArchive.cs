@@ -74,11 +74,8 @@ namespace BELROREL.DICOMSDK.Archives
         /// <returns>找到的文件名</returns>
         public string GetFileName(string SOPInstanceUID)
         {
-            var arFilename = new List<string>();
             var msg = new FastMessageEncoder {["SOPInstanceUID"] = SOPInstanceUID};
-            // The list made above is replaced by the out argument, so only the helper's list
-            // reaches the caller.
-            _GetFileNameBy(msg.ToString(), out arFilename);
+            _GetFileNameBy(msg.ToString(), out var arFilename);
             // Returns null when nothing matches; when several files match, only the first one is
             // returned.
             if (arFilename == null || arFilename.Count <= 0) return null;
@@ -255,8 +252,7 @@ namespace BELROREL.DICOMSDK.Archives
             // client already holds.
             busFind.SetSourceID("LocalArchive");
             busFind.QueryCriteriaCollection.Add(cri);
-            var imagedatasetholders = busFind.GetResult();
-            return imagedatasetholders.Count > 0;
+            return busFind.GetResult().Count > 0;
         }
 
         /// <summary>
@@ -274,8 +270,7 @@ namespace BELROREL.DICOMSDK.Archives
             cri.SetUINT32(0x0007, 0x1113, 2);
 
             busFind.QueryCriteriaCollection.Add(cri);
-            var imagedatasetholders = busFind.GetResult();
-            return imagedatasetholders.Count > 0;
+            return busFind.GetResult().Count > 0;
         }
 
         /// <summary>
@@ -294,8 +289,7 @@ namespace BELROREL.DICOMSDK.Archives
             cri.SetUINT32(0x0007, 0x1113, 2);
 
             busFind.QueryCriteriaCollection.Add(cri);
-            var imagedatasetholders = busFind.GetResult();
-            return imagedatasetholders.Count > 0;
+            return busFind.GetResult().Count > 0;
         }
 
         /// <summary>
@@ -315,8 +309,7 @@ namespace BELROREL.DICOMSDK.Archives
             cri.SetUINT32(0x0007, 0x1113, 2);
 
             busFind.QueryCriteriaCollection.Add(cri);
-            var imagedatasetholders = busFind.GetResult();
-            return imagedatasetholders.Count > 0;
+            return busFind.GetResult().Count > 0;
         }
 
         #endregion

@@ -129,8 +129,7 @@ namespace BELROREL.DICOMSDK.Archives
             // that patient.
             dicomFind.QueryLevel = QueryLevels.STUDY;
 
-            List<DicomDataSetHolder> holders = dicomFind.GetResult();
-            return holders;
+            return dicomFind.GetResult();
         }
 
         public static void SetPatientBIRADSLabel(string patientID, string studyInstanceUID, BIRADSItem biradsItem)
@@ -176,8 +175,7 @@ namespace BELROREL.DICOMSDK.Archives
             dicomFind.QueryCriteriaCollection.Add(queryCriteria);
             dicomFind.QueryLevel = QueryLevels.STUDY;
 
-            List<DicomDataSetHolder> holders = dicomFind.GetResult();
-            return holders;
+            return dicomFind.GetResult();
         }
 
         private static void SetBIRADSLabel(DicomDataSetHolder dataSetHolder, BIRADSItem biradsItem)
@@ -376,9 +374,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["SOPInstanceUID"] = sopinstanceuid;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCreateIcon, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCreateIcon, encoder.ToString());
         }
 
         /// <summary>
@@ -396,9 +392,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["SOPInstanceUID"] = sopinstanceuid;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgForceCreateIcon, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgForceCreateIcon, encoder.ToString());
         }
 
         public static bool Compress(string sopinstanceuid)
@@ -413,9 +407,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["SOPInstanceUID"] = sopinstanceuid;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCompress, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCompress, encoder.ToString());
         }
 
         /// <summary>
@@ -435,9 +427,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["FileName"] = filename;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCompress, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgCompress, encoder.ToString());
         }
 
         public static bool Decompress(string sopinstanceuid)
@@ -452,9 +442,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["SOPInstanceUID"] = sopinstanceuid;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgDecompress, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgDecompress, encoder.ToString());
         }
 
         /// <summary>
@@ -473,9 +461,7 @@ namespace BELROREL.DICOMSDK.Archives
 
             encoder["FileName"] = filename;
 
-            bool ret = ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgDecompress, encoder.ToString());
-
-            return ret;
+            return ServiceBUSServer.Instance.Send("RDWe.App", "PPACS", MsgDecompress, encoder.ToString());
         }
     }
 
