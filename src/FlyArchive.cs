@@ -176,9 +176,9 @@ namespace BELROREL.DICOMSDK.Archives
                         if (fileName != null) arFilenames.Add(fileName);
                         break;
                 }
-                foreach (var arFilename in arFilenames)
+                foreach (var filename in arFilenames)
                 {
-                    filenames.Add(arFilename);
+                    filenames.Add(filename);
                 }
             }
             return filenames.ToArray();

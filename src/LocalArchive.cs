@@ -169,7 +169,7 @@ namespace BELROREL.DICOMSDK.Archives
                 }
                 // Results keep the order of the UIDs given, and duplicate UIDs give duplicate
                 // names.
-                foreach (var arFilename in arFilenames) filenames.Add(arFilename);
+                foreach (var filename in arFilenames) filenames.Add(filename);
             }
             return filenames.ToArray();
         }
