@@ -172,8 +172,8 @@ namespace BELROREL.DICOMSDK.Archives
                         break;
                     case QueryLevels.Image:
                         // An image with no file adds nothing, as in LocalArchive.
-                        var fileName = GetFileName(uid);
-                        if (fileName != null) arFilenames.Add(fileName);
+                        var filename = GetFileName(uid);
+                        if (filename != null) arFilenames.Add(filename);
                         break;
                 }
                 foreach (var filename in arFilenames)

@@ -163,8 +163,8 @@ namespace BELROREL.DICOMSDK.Archives
                         break;
                     case QueryLevels.Image:
                         // An image with no cached file adds nothing, as at the other levels.
-                        var fileName = GetFileName(uid);
-                        if (fileName != null) arFilenames.Add(fileName);
+                        var filename = GetFileName(uid);
+                        if (filename != null) arFilenames.Add(filename);
                         break;
                 }
                 // Results keep the order of the UIDs given, and duplicate UIDs give duplicate
